@@ -84,7 +84,7 @@ public partial class MainWindow
         string[] pages = ["schedule", "zones", "users", "media", "calendar"];
         foreach (var page in pages)
         {
-            NavigationButton_Click(new Button { Tag = page }, new RoutedEventArgs());
+            Nav_Click(new Button { Tag = page }, new RoutedEventArgs());
             // Yielding at ApplicationIdle lets the page switch, and then the scroll, finish layout
             // and rendering before capture.
             await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);

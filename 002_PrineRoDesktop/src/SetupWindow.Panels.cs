@@ -14,7 +14,6 @@ using ListBox = System.Windows.Controls.ListBox;
 using Microsoft.Win32;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
-using PrineRo.Desktop.Services;
 
 namespace PrineRo.Desktop;
 
