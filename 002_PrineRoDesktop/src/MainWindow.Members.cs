@@ -12,6 +12,7 @@ public partial class MainWindow
     // Made in InitializeSchedulerControls, which the constructor calls before anything reads it.
     SchedulerSwitch _schedulerSwitch = null!;
     bool _musicPolling;
+    // Set while a backup action runs (the settings page's job); the poll and the scheduler wait.
     bool _backupBusy;
     bool _musicPaused;
     // Null while no live page is running; the window's Closing and Nav_Click test it.
@@ -217,7 +218,10 @@ public partial class MainWindow
 
     void DashboardWidgets_MouseMove(object sender, MouseEventArgs e)
     {
-        if (_dashboardDragCard == null || e.LeftButton != MouseButtonState.Pressed) return;
+        // A press that ended without a drag forgets its card, so a later press elsewhere (on the
+        // pause button, say) cannot drag it.
+        if (e.LeftButton != MouseButtonState.Pressed) _dashboardDragCard = null;
+        if (_dashboardDragCard == null) return;
         var moved = e.GetPosition(DashboardWidgets) - _dashboardDragStart;
         // A press that stays within the system drag distance is a click, not a drag.
         if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
@@ -342,8 +346,6 @@ public partial class MainWindow
 
     void WeekBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
     {
-        // The boxes can change while the XAML is still loading, before the week panels exist.
-        if (Week4Panel == null) return;
         var box = (ComboBox)sender;
         var weeks = WeekBoxes().ToList();
         var week = weeks.FindIndex(x => x.Contains(box));
@@ -394,7 +396,8 @@ public partial class MainWindow
         {
             var card = new StackPanel();
             void Line(string text, bool bold = false) => card.Children.Add(new TextBlock { Text = text, FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal });
-            Line(user.DisplayName + (user.Id == _currentUserId && user.Id != "" ? " (you)" : ""), true);
+            var you = user.Id.Length > 0 && user.Id == _currentUserId;
+            Line(user.DisplayName + (you ? " (you)" : ""), true);
             Line(user.Username);
             // A role the service did not list shows its id.
             Line(Roles.FirstOrDefault(x => x.Id == user.Role)?.Label ?? user.Role);
@@ -402,7 +405,7 @@ public partial class MainWindow
             Line("Last sign-in: " + user.LastLogin);
             if (user.Disabled) Line("Disabled", true);
             UserCardsPanel.Children.Add(new Border { Child = card, Width = 240, Padding = new Thickness(14), Margin = new Thickness(0, 0, 10, 10),
-                BorderThickness = new Thickness(user.Id == _currentUserId && user.Id != "" ? 2 : 1), BorderBrush = Brushes.LightGray, Background = Brushes.White });
+                BorderThickness = new Thickness(you ? 2 : 1), BorderBrush = Brushes.LightGray, Background = Brushes.White });
         }
     }
 
@@ -413,17 +416,19 @@ public partial class MainWindow
         return scenario;
     }
 
-    void ApplyUpdateStatus(JsonElement update) =>
-        UpdateStatusText.Text = $"Installed {Text(update, "currentVersion", "unknown")} · latest {Text(update, "latestVersion", "unknown")} · {Text(update, "status", "unknown")}"
-            + (Text(update, "message") is { Length: > 0 } message ? Environment.NewLine + message : "");
+    // Blank lines are left out, so a field the service leaves empty shows nothing.
+    static string Lines(params string[] lines) => string.Join(Environment.NewLine, lines.Where(x => x.Length > 0));
+
+    void ApplyUpdateStatus(JsonElement update) => UpdateStatusText.Text = Lines(
+        $"Installed {Text(update, "currentVersion", "unknown")} · latest {Text(update, "latestVersion", "unknown")} · {Text(update, "status", "unknown")}",
+        Text(update, "message"));
 
     void ApplyLicenseUi(JsonElement license)
     {
         // Only the service's answer opens the configuration pages; Nav_Click reads this flag.
         _licenseConfigurationAllowed = Bool(license, "configurationAllowed");
-        LicenseStatusText.Text = $"{Text(license, "plan", "No plan")} · {Text(license, "status", "unknown")}"
-            + (Text(license, "message") is { Length: > 0 } message ? Environment.NewLine + message : "")
-            + (_licenseConfigurationAllowed ? "" : Environment.NewLine + "Configuration pages are locked until the licence allows them.");
+        LicenseStatusText.Text = Lines("Licence: " + Text(license, "status", "unknown"), Text(license, "plan"), Text(license, "message"),
+            _licenseConfigurationAllowed ? "" : "Configuration pages stay locked until the licence allows them.");
     }
 
     async Task RefreshAuditAsync()
