@@ -313,6 +313,7 @@ public partial class MainWindow
             foreach (var item in Items(root, "endpoints")) Endpoints.Add(EndpointEditor.FromJson(item));
             DiscoveredEndpoints.Clear();
             foreach (var item in Items(root, "discovered")) DiscoveredEndpoints.Add(DiscoveredEndpoint.FromJson(item));
+            PaintPairRequest();
             var zones = Items(root, "zones").Select(x => new ZoneEditor(Text(x, "id"), Text(x, "name", "Zone"), Text(x, "parentId"))).ToList();
             // A parent that is not in the list (such as a built-in zone) shows its id.
             var names = zones.GroupBy(x => x.Id).ToDictionary(x => x.Key, x => x.First().Name);
