@@ -16,10 +16,10 @@ public partial class MainWindow
         try
         {
             using var doc = await _api.PostAsync("api/network/pair", new { deviceId = endpoint.Id });
-            // "pending" means the endpoint must still accept; the request stays recorded until a
+            // "pending" means pairing is not finished yet; the request stays recorded until a
             // refresh lists the device as paired.
             if (Text(doc.RootElement, "status") == "pending")
-                PairStatusText.Text = "Pairing " + endpoint.Name + " is pending: accept it on the endpoint.";
+                PairStatusText.Text = "Pairing " + endpoint.Name + " is pending; the list shows it as paired once done.";
             else { _pendingPairRequest = ""; PairStatusText.Text = endpoint.Name + " is paired."; }
         }
         catch (Exception error) { _pendingPairRequest = ""; PairStatusText.Text = "Pairing " + endpoint.Name + " failed: " + error.Message; }
