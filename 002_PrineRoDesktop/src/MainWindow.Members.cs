@@ -429,6 +429,7 @@ public partial class MainWindow
         _licenseConfigurationAllowed = Bool(license, "configurationAllowed");
         LicenseStatusText.Text = Lines("Licence: " + Text(license, "status", "unknown"), Text(license, "plan"), Text(license, "message"),
             _licenseConfigurationAllowed ? "" : "Configuration pages stay locked until the licence allows them.");
+        ApplySavedCheckout(license);
     }
 
     async Task RefreshAuditAsync()
