@@ -123,6 +123,8 @@ public partial class MainWindow
             Scenarios.Clear();
             foreach (var item in Items(doc.RootElement, "scenarios")) Scenarios.Add(ScenarioEditor.FromJson(item));
         }
+
+        await LoadMusicAsync();
     }
 
     async void Retry_Click(object sender, RoutedEventArgs e) => await ConnectAsync();
