@@ -123,6 +123,8 @@ public partial class MainWindow
             Scenarios.Clear();
             foreach (var item in Items(doc.RootElement, "scenarios")) Scenarios.Add(ScenarioEditor.FromJson(item));
         }
+
+        await LoadCalendarAsync();
     }
 
     async void Retry_Click(object sender, RoutedEventArgs e) => await ConnectAsync();
@@ -358,7 +360,7 @@ public partial class MainWindow
     {
         // Colours go by the schedule's place in ScheduleChoices, so a schedule keeps its colour on
         // every week; "No bells" is not there and keeps the plain box.
-        var index = ScheduleChoices.Select(x => x.Id).ToList().IndexOf(box.SelectedValue as string ?? "");
+        var index = ScheduleColorIndex(box.SelectedValue as string);
         if (index < 0) { box.ClearValue(BackgroundProperty); box.ClearValue(BorderBrushProperty); return; }
         box.Background = (Brush)new BrushConverter().ConvertFromString(CalendarBackgrounds[index % CalendarBackgrounds.Length])!;
         box.BorderBrush = (Brush)new BrushConverter().ConvertFromString(CalendarBorders[index % CalendarBorders.Length])!;

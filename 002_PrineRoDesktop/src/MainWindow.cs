@@ -80,6 +80,7 @@ public partial class MainWindow
         MediaLibrary.Add(new MediaLibraryItem("bell", "Classic school bell", "bell", 23_044));
         _loadingEditors = false;
         PaintSelectedSchedule();
+        PaintCalendarMonth();
 
         string[] pages = ["schedule", "zones", "users", "media", "calendar"];
         foreach (var page in pages)
