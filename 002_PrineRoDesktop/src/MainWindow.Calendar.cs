@@ -61,8 +61,7 @@ public partial class MainWindow
         // This pads the maps to the four week rows and selects each box's schedule.
         ConfigureWeekSelectors();
         CycleWeeksBox.SelectedIndex = Math.Clamp(Number(root, "cycleWeeks", 1), 1, 4) - 1;
-        CalendarStartPicker.SelectedDate = DateTime.TryParseExact(Text(root, "startDate"), "yyyy-MM-dd", CultureInfo.InvariantCulture,
-            DateTimeStyles.None, out var start) ? start : DateTime.Today;
+        CalendarStartPicker.SelectedDate = CalendarRotation.Date(Text(root, "startDate")) ?? DateTime.Today;
         CalendarExceptions.Clear();
         foreach (var item in Items(root, "exceptions"))
             CalendarExceptions.Add(new CalendarExceptionEditor { StartDate = Text(item, "startDate"), EndDate = Text(item, "endDate"),

@@ -364,8 +364,8 @@ public partial class MainWindow
         // every week; "No bells" is not there and keeps the plain box.
         var index = ScheduleColorIndex(box.SelectedValue as string);
         if (index < 0) { box.ClearValue(BackgroundProperty); box.ClearValue(BorderBrushProperty); return; }
-        box.Background = (Brush)new BrushConverter().ConvertFromString(CalendarBackgrounds[index % CalendarBackgrounds.Length])!;
-        box.BorderBrush = (Brush)new BrushConverter().ConvertFromString(CalendarBorders[index % CalendarBorders.Length])!;
+        box.Background = CalendarBrush(CalendarBackgrounds, index);
+        box.BorderBrush = CalendarBrush(CalendarBorders, index);
     }
 
     void ShowCalendarWeeks(int weeks)
