@@ -2,13 +2,15 @@
 // through PrineRoApi and which, in the real product, drives the audio host and the school's
 // endpoints. It binds to 127.0.0.1:8878 only and keeps its state in memory: what the desktop sends
 // is what it reads back. It plays no audio, reaches no endpoint and runs no scheduler, so its lists
-// start empty, its dashboard reports no audio host online, and play, preview, paging and pairing
-// requests are acknowledged without doing anything (music stays stopped). Its licence never allows
+// start empty but for two safety scenarios, its dashboard reports no audio host online, and play,
+// preview, paging and pairing requests are acknowledged without doing anything (music stays
+// stopped). Each change it carries out goes into its audit list. Its licence never allows
 // configuration and refuses every checkout: billing stays unpaid.
 //   dotnet run --project stubs/PrineRoService -- <user> <password>
 // Sign-in checks that one user; every api/ route but api/login needs the sign-in cookie.
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 
 if (args.Length != 2) { Console.Error.WriteLine("Usage: PrineRoService <user> <password>"); return 1; }
@@ -26,6 +28,14 @@ JsonNode? active = null;
 var hashes = new Dictionary<string, string>();
 var scenarioAudio = new Dictionary<string, JsonNode>();
 var backups = new List<JsonObject>();
+var audit = new JsonArray();
+JsonArray scenarios =
+[
+    new JsonObject { ["id"] = "fire", ["name"] = "Fire evacuation", ["severity"] = "high",
+        ["instructions"] = "Leave by the nearest exit, close doors behind you and gather at the assembly point." },
+    new JsonObject { ["id"] = "lockdown", ["name"] = "Lockdown", ["severity"] = "high",
+        ["instructions"] = "Lock the doors, turn off the lights and stay out of sight until the all-clear." }
+];
 var gate = new SemaphoreSlim(1);
 
 // The command line is the sign-in pair, so it is not handed to the host as settings.
@@ -38,7 +48,22 @@ app.Use(async (ctx, next) =>
         (session is null || ctx.Request.Cookies["prinero_session"] != session))
     { ctx.Response.StatusCode = 401; await ctx.Response.WriteAsJsonAsync(new { error = "Sign in required." }); return; }
     await gate.WaitAsync();
-    try { await next(); } finally { gate.Release(); }
+    ctx.Request.EnableBuffering();
+    try
+    {
+        await next();
+        // Each change that succeeded (a POST under api/, sign-in included) goes into the audit list,
+        // newest first; the detail is what the JSON body names (its name, else its id), if anything.
+        if (HttpMethods.IsPost(ctx.Request.Method) && ctx.Request.Path.StartsWithSegments("/api", out var action) && ctx.Response.StatusCode < 300)
+        {
+            JsonNode? body = null;
+            ctx.Request.Body.Position = 0;
+            if (ctx.Request.HasJsonContentType()) try { body = await JsonNode.ParseAsync(ctx.Request.Body); } catch (JsonException) { }
+            audit.Insert(0, new JsonObject { ["at"] = DateTimeOffset.Now.ToString("o"), ["actor"] = user, ["action"] = action.Value!.TrimStart('/'),
+                ["detail"] = (body as JsonObject)?["name"]?.ToString() ?? (body as JsonObject)?["id"]?.ToString() ?? "" });
+        }
+    }
+    finally { gate.Release(); }
 });
 
 IResult J(object? o) => Results.Json(o);
@@ -132,7 +157,7 @@ app.MapGet("/api/network", () => J(new { endpoints = Array.Empty<object>(), disc
 app.MapPost("/api/network/discover", Ok);
 app.MapPost("/api/network/pair", () => J(new { status = "pending" }));
 
-app.MapGet("/api/scenarios", () => J(new { scenarios = Array.Empty<object>() }));
+app.MapGet("/api/scenarios", () => J(new { scenarios }));
 app.MapGet("/api/scenarios/readiness", (string? id) => J(new
 {
     policy,
@@ -146,13 +171,13 @@ app.MapPost("/api/scenarios/{id}/preview", Ok);
 app.MapPost("/api/scenarios/{id}/audio", (string id, JsonObject b) => { scenarioAudio[id] = b; return Ok(); });
 app.MapPost("/api/scenarios/start", (JsonObject b) =>
 {
-    active = new JsonObject { ["id"] = b["id"]?.DeepClone(), ["name"] = b["id"]?.DeepClone(), ["mode"] = b["mode"]?.DeepClone(),
+    active = new JsonObject { ["id"] = b["id"]?.DeepClone(), ["name"] = Find(scenarios, (string?)b["id"])?["name"]?.DeepClone() ?? b["id"]?.DeepClone(), ["mode"] = b["mode"]?.DeepClone(),
         ["startedAt"] = DateTime.Now.ToString("HH:mm") };
     return Ok();
 });
 app.MapPost("/api/scenarios/end", () => { active = null; return Ok(); });
 
-app.MapGet("/api/audit", () => J(new { entries = Array.Empty<object>() }));
+app.MapGet("/api/audit", () => J(new { entries = audit }));
 app.MapGet("/api/users", () => J(new
 {
     users = new[] { new { id = "1", username = user, displayName = user, role = "admin", disabled = false, mustChangePassword = false,
