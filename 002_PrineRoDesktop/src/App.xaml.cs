@@ -32,16 +32,7 @@ public partial class App : Application
     /// </summary>
     public void UpdateTrayStatus(bool online, string status)
     {
-        if (_tray == null)
-        {
-            _tray = new Forms.NotifyIcon { Visible = true };
-            _tray.DoubleClick += (_, _) =>
-            {
-                MainWindow.Show();
-                if (MainWindow.WindowState == WindowState.Minimized) MainWindow.WindowState = WindowState.Normal;
-                MainWindow.Activate();
-            };
-        }
+        _tray ??= new Forms.NotifyIcon { Visible = true };
         // System icons keep the program free of art: the warning icon marks a service not reached.
         _tray.Icon = online ? System.Drawing.SystemIcons.Application : System.Drawing.SystemIcons.Warning;
         _tray.Text = "PrineRo: " + (online ? status : "offline, " + status);
