@@ -62,7 +62,6 @@ private static bool ReadPaused(JsonElement root)
         {
             _musicPaused = Bool(music, "paused");
             PaintMusicPlayer(music);
-            MusicStatusText.Text = Bool(music, "active") ? (_musicPaused ? "PAUSED" : "PLAYING — " + Text(music, "playlistName", "Campus Music")) : "STOPPED";
             DashboardMusicValue.Text = Bool(music, "active") ? (_musicPaused ? "Paused" : "Playing · " + Text(music, "playlistName", "Campus Music")) : "Stopped";
         }
         var upcoming = new List<UpcomingBell>();
@@ -170,7 +169,7 @@ private async void UploadMedia_Click(object sender, RoutedEventArgs e)
             // The selection is cleared only after a successful response. After a failure the
             // chosen file stays selected for a retry.
             _selectedMediaFile = ""; MediaFileBox.Text = "";
-            await RefreshAllAsync();
+            await LoadMediaAsync();
         }
         catch (Exception ex) { MediaUploadStatus.Text = "Upload failed"; ShowError("Upload audio", ex); }
         finally { UploadMediaButton.IsEnabled = true; }

@@ -67,6 +67,13 @@ public partial class MainWindow
             return;
         }
         ShowView(AppView);
+        await LoadSchoolDataAsync();
+    }
+
+    // At connect, and again after a restore, whose data would otherwise stay behind the editors
+    // and be written back over it by a later Save.
+    async Task LoadSchoolDataAsync()
+    {
         // Refresh_Click paints the dashboard and the service light and catches its own errors.
         Refresh_Click(this, new RoutedEventArgs());
         _loadingEditors = true;
@@ -99,18 +106,7 @@ public partial class MainWindow
             if (ScheduleBox.SelectedIndex < 0 && ScheduleChoices.Count > 0) ScheduleBox.SelectedIndex = 0;
         }
 
-        using (var doc = await _api.GetAsync("api/media"))
-        {
-            MediaLibrary.Clear(); BellMedia.Clear(); AnnouncementMedia.Clear(); EmergencyMedia.Clear();
-            foreach (var item in Items(doc.RootElement, "items"))
-            {
-                var media = new MediaLibraryItem(Text(item, "id"), Text(item, "name", "Audio"), Text(item, "category"), Number(item, "size"));
-                MediaLibrary.Add(media);
-                // Music is chosen through playlists, so it has no choice list of its own.
-                var choices = media.Category switch { "bell" => BellMedia, "announcement" => AnnouncementMedia, "emergency" => EmergencyMedia, _ => null };
-                choices?.Add(new MediaChoice(media.Id, media.Name));
-            }
-        }
+        await LoadMediaAsync();
 
         using (var doc = await _api.GetAsync("api/zones"))
         {
@@ -126,6 +122,29 @@ public partial class MainWindow
 
         await LoadMusicAsync();
         await LoadCalendarAsync();
+    }
+
+    // At connect and after an upload. The choice lists keep the choices still served and take the
+    // new ones rather than being cleared: clearing would empty the sound each bell's cell shows,
+    // and the cell would write that blank into its bell.
+    async Task LoadMediaAsync()
+    {
+        using var doc = await _api.GetAsync("api/media");
+        MediaLibrary.Clear();
+        foreach (var item in Items(doc.RootElement, "items"))
+            MediaLibrary.Add(new MediaLibraryItem(Text(item, "id"), Text(item, "name", "Audio"), Text(item, "category"), Number(item, "size")));
+        // Music is chosen through playlists, so it has no choice list of its own.
+        foreach (var (choices, category) in new[] { (BellMedia, "bell"), (AnnouncementMedia, "announcement"), (EmergencyMedia, "emergency") })
+        {
+            var served = MediaLibrary.Where(x => x.Category == category).Select(x => new MediaChoice(x.Id, x.Name)).ToList();
+            foreach (var gone in choices.Except(served).ToList()) choices.Remove(gone);
+            foreach (var added in served.Except(choices).ToList()) choices.Add(added);
+        }
+        // A music item new to the library joins the chosen playlist's list unticked, so ticks not
+        // yet saved stay as they are.
+        if (PlaylistBox.SelectedItem is PlaylistChoice)
+            foreach (var media in MediaLibrary.Where(x => x.Category == "music" && PlaylistTracks.All(track => track.Id != x.Id)))
+                PlaylistTracks.Add(new PlaylistTrackEditor(media.Id, media.Name, false));
     }
 
     async void Retry_Click(object sender, RoutedEventArgs e) => await ConnectAsync();
@@ -251,12 +270,15 @@ public partial class MainWindow
     async Task RefreshMusicPlayerAsync()
     {
         using var doc = await _api.GetAsync("api/music");
-        _musicPaused = Bool(doc.RootElement, "paused");
         PaintMusicPlayer(doc.RootElement);
     }
 
+    // Every music answer comes through here, so the heading and the pause button's next action
+    // (_musicPaused) always follow the service's latest word.
     void PaintMusicPlayer(JsonElement music)
     {
+        _musicPaused = Bool(music, "paused");
+        MusicStatusText.Text = Bool(music, "active") ? (_musicPaused ? "PAUSED" : "PLAYING — " + Text(music, "playlistName", "Campus Music")) : "STOPPED";
         MusicTrackText.Text = Bool(music, "active")
             ? $"{Text(music, "trackName", "Track")} · {Text(music, "playlistName", "Campus Music")} · {(Bool(music, "paused") ? "Paused" : "Playing")}"
             : "Nothing playing";
@@ -270,7 +292,6 @@ public partial class MainWindow
         try
         {
             using var doc = await _api.PostAsync("api/music/seek", new { seconds });
-            _musicPaused = Bool(doc.RootElement, "paused");
             PaintMusicPlayer(doc.RootElement);
         }
         catch (Exception error) { ShowError("Seek music", error); }
@@ -431,8 +452,8 @@ public partial class MainWindow
     {
         // Only the service's answer opens the configuration pages; Nav_Click reads this flag.
         _licenseConfigurationAllowed = Bool(license, "configurationAllowed");
-        LicenseStatusText.Text = Lines("Licence: " + Text(license, "status", "unknown"), Text(license, "plan"), Text(license, "message"),
-            _licenseConfigurationAllowed ? "" : "Configuration pages stay locked until the licence allows them.");
+        LicenseStatusText.Text = Lines("License: " + Text(license, "status", "unknown"), Text(license, "plan"), Text(license, "message"),
+            _licenseConfigurationAllowed ? "" : "Configuration pages stay locked until the license allows them.");
         ApplySavedCheckout(license);
     }
 

@@ -69,7 +69,6 @@ public partial class MainWindow
         {
             // Each action answers with the music object, so the player is painted from it.
             using var doc = await _api.PostAsync("api/music/" + action, body);
-            _musicPaused = Bool(doc.RootElement, "paused");
             PaintMusicPlayer(doc.RootElement);
         }
         catch (Exception error) { ShowError("Music", error); }

@@ -4,8 +4,8 @@ using Microsoft.Win32;
 
 namespace PrineRo.Desktop;
 
-// The settings page's backup jobs and the licence page's checkout. Both only ask the service: a
-// backup is made, exported, imported and restored by the service, and a licence changes only when
+// The settings page's backup jobs and the license page's checkout. Both only ask the service: a
+// backup is made, exported, imported and restored by the service, and a license changes only when
 // the service's answer says so, because the desktop grants nothing itself.
 public partial class MainWindow
 {
@@ -65,6 +65,7 @@ public partial class MainWindow
             if (review.ShowDialog() != true) return "Backup imported; nothing was restored.";
             BackupStatusText.Text = "Restoring backup…";
             using var restored = await _api.BackupActionAsync("api/backups/restore", new { id = Text(imported.RootElement, "id"), mode = review.Mode });
+            await LoadSchoolDataAsync();
             return "Backup restored. Bells are paused until you review and resume them.";
         });
     }
@@ -78,7 +79,7 @@ public partial class MainWindow
         ResumeCheckoutButton.Visibility = _checkoutUrl.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
     }
 
-    // A licence answer carrying the checkout the service still holds open (one closed for now,
+    // A license answer carrying the checkout the service still holds open (one closed for now,
     // perhaps in an earlier run) saves it for Resume. Only after a verify is a missing checkout
     // taken to mean that it is finished, so a refresh never drops a checkout closed for now.
     void ApplySavedCheckout(JsonElement license, bool clearWhenNone = false)
