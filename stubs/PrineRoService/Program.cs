@@ -4,7 +4,7 @@
 // is what it reads back. It plays no audio, reaches no endpoint and runs no scheduler, so its lists
 // start empty but for two safety scenarios, its dashboard reports no audio host online, and play,
 // preview, paging and pairing requests are acknowledged without doing anything (music stays
-// stopped). Each change it carries out goes into its audit list. Its licence never allows
+// stopped). Each change it carries out goes into its audit list. Its license never allows
 // configuration and refuses every checkout: billing stays unpaid.
 //   dotnet run --project stubs/PrineRoService -- <user> <password>
 // Sign-in checks that one user; every api/ route but api/login needs the sign-in cookie.
