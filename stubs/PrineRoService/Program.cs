@@ -171,8 +171,8 @@ app.MapPost("/api/scenarios/{id}/preview", Ok);
 app.MapPost("/api/scenarios/{id}/audio", (string id, JsonObject b) => { scenarioAudio[id] = b; return Ok(); });
 app.MapPost("/api/scenarios/start", (JsonObject b) =>
 {
-    active = new JsonObject { ["id"] = b["id"]?.DeepClone(), ["name"] = Find(scenarios, (string?)b["id"])?["name"]?.DeepClone() ?? b["id"]?.DeepClone(), ["mode"] = b["mode"]?.DeepClone(),
-        ["startedAt"] = DateTime.Now.ToString("HH:mm") };
+    active = new JsonObject { ["id"] = b["id"]?.DeepClone(), ["name"] = Find(scenarios, (string?)b["id"])?["name"]?.DeepClone() ?? b["id"]?.DeepClone(),
+        ["mode"] = b["mode"]?.DeepClone(), ["startedAt"] = DateTime.Now.ToString("HH:mm") };
     return Ok();
 });
 app.MapPost("/api/scenarios/end", () => { active = null; return Ok(); });
