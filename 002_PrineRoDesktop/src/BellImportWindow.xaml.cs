@@ -119,15 +119,16 @@ public partial class BellImportWindow : Window
     private void Clear_Click(object sender, RoutedEventArgs e) { if (_rows.Count > 0 && MessageBox.Show(this, "Clear this preview? No saved bells will be changed.", "Clear preview", MessageBoxButton.OKCancel) != MessageBoxResult.OK) return; _rows.Clear(); Confirmed.IsChecked = false; Status.Text = "Preview cleared. Existing bells are unchanged."; }
     /// <summary>
     /// Checked rows are normalized in place before filtering, so the existing-time comparison uses
-    /// the same format as the saved bells.
+    /// the same format as the saved bells; a time that cannot be read keeps its text for Validate
+    /// to report.
     /// </summary>
-    private List<BellImportRow> SelectedRows() { foreach (var row in _rows.Where(r => r.Include)) row.Time = BellImport.Normalize(row.Time, false, out _); return _rows.Where(r => r.Include && (SkipExisting.IsChecked != true || !_existing.Contains(r.Time))).ToList(); }
+    private List<BellImportRow> SelectedRows() { foreach (var row in _rows.Where(r => r.Include)) try { row.Time = BellImport.Normalize(row.Time, false, out _); } catch (FormatException) { } return _rows.Where(r => r.Include && (SkipExisting.IsChecked != true || !_existing.Contains(r.Time))).ToList(); }
     private void Validate_Click(object sender, RoutedEventArgs e) => TryEdit(() =>
     {
         var rows = SelectedRows(); var problems = BellImport.Validate(rows, _existing); ((System.Windows.Data.CollectionView)PreviewGrid.Items).Refresh();
-        // Counts adjacent times exactly one minute apart, e.g. 09:20 and 09:21 give one; these are
-        // reported, not rejected.
-        var times = rows.Select(r => TimeOnly.Parse(r.Time)).Order().ToArray(); var overlaps = times.Zip(times.Skip(1)).Count(pair => (pair.Item2 - pair.Item1).TotalMinutes == 1);
+        // Counts adjacent readable times exactly one minute apart, e.g. 09:20 and 09:21 give one;
+        // these are reported, not rejected.
+        var times = rows.Where(r => TimeOnly.TryParse(r.Time, out _)).Select(r => TimeOnly.Parse(r.Time)).Order().ToArray(); var overlaps = times.Zip(times.Skip(1)).Count(pair => (pair.Item2 - pair.Item1).TotalMinutes == 1);
         Status.Text = problems.Count > 0 ? string.Join("\n", problems.Take(8)) : $"{rows.Count} time(s) ready for review. {overlaps} one-minute gap(s) allowed; check sound duration. Times alone cannot prove physical audio will not overlap.";
     });
     private void Apply_Click(object sender, RoutedEventArgs e) => TryEdit(() =>

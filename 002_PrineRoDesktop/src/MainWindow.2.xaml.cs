@@ -169,7 +169,9 @@ private async void UploadMedia_Click(object sender, RoutedEventArgs e)
             // The selection is cleared only after a successful response. After a failure the
             // chosen file stays selected for a retry.
             _selectedMediaFile = ""; MediaFileBox.Text = "";
-            await LoadMediaAsync();
+            // The audio is stored by now, so a failed list refresh is shown on its own and the
+            // upload's message stays.
+            try { await LoadMediaAsync(); } catch (Exception ex) { ShowError("Refresh media", ex); }
         }
         catch (Exception ex) { MediaUploadStatus.Text = "Upload failed"; ShowError("Upload audio", ex); }
         finally { UploadMediaButton.IsEnabled = true; }

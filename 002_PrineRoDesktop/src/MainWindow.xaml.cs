@@ -127,6 +127,7 @@ public partial class MainWindow
             "media" => "Media & Paging",
             "music" => "Campus Music",
             "zones" => "Zones & Endpoints",
+            "network" => "Network Audio",
             "emergency" => "Emergency Controls",
             "logs" => "Audit Logs",
             "users" => "Users & Access",
@@ -139,13 +140,8 @@ public partial class MainWindow
         if (App.DesignPreview)
             return;
 
-        // "network" has no arm in the title switch above, so its title is set here, after the
-        // switch has already written "Dashboard".
         if (page == "network")
-        {
-            PageTitle.Text = "Network Audio";
             await RefreshNetworkAudioAsync(true);
-        }
         // Zones refresh the same network-audio data as the network page because the endpoints
         // listed there come from it.
         if (page == "zones")
