@@ -1,4 +1,4 @@
-// A plain stand-in for the PrineRo Windows service, the local service the desktop (002) talks to
+// A plain stand-in for the PrineRo Windows service, the local service the desktop talks to
 // through PrineRoApi and which, in the real product, drives the audio host and the school's
 // endpoints. It binds to 127.0.0.1:8878 only and keeps its state in memory: what the desktop sends
 // is what it reads back. It plays no audio, reaches no endpoint and runs no scheduler, so its lists
