@@ -13,11 +13,11 @@ namespace PrineRo.Desktop;
 /// <summary>Permanent automatic-bell control. Only shows active scenarios and day automation.</summary>
 public partial class MainWindow : Window
 {
-/// <summary>
-/// Only a JSON true or false counts. A missing "paused" property, or one of any other kind, reads
-/// as not paused.
-/// </summary>
-private static bool ReadPaused(JsonElement root)
+    /// <summary>
+    /// Only a JSON true or false counts. A missing "paused" property, or one of any other kind, reads
+    /// as not paused.
+    /// </summary>
+    private static bool ReadPaused(JsonElement root)
         => root.TryGetProperty("paused", out var p) && p.ValueKind is JsonValueKind.True or JsonValueKind.False
             && p.GetBoolean();
 
@@ -87,11 +87,11 @@ private static bool ReadPaused(JsonElement root)
         await RefreshOutputVolumeAsync();
         (Application.Current as App)?.UpdateTrayStatus(true, Bool(root, "paused") ? "bells paused" : "scheduler running");
     }
-/// <summary>
-/// Any exception from the full refresh, including one from the audio or volume calls, marks the
-/// service as needing a check.
-/// </summary>
-private async void Refresh_Click(object sender, RoutedEventArgs e)
+    /// <summary>
+    /// Any exception from the full refresh, including one from the audio or volume calls, marks the
+    /// service as needing a check.
+    /// </summary>
+    private async void Refresh_Click(object sender, RoutedEventArgs e)
     {
         try
         {
@@ -145,14 +145,14 @@ private async void Refresh_Click(object sender, RoutedEventArgs e)
                 "PrineRo — Scheduler status", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
-private async void SeekMusicBy_Click(object sender, RoutedEventArgs e)
+    private async void SeekMusicBy_Click(object sender, RoutedEventArgs e)
     {
         // The button's Tag holds a signed offset in slider units, for example "-10" or "30". A
         // button with no Tag seeks by 0.
         var delta = long.Parse((sender as Button)?.Tag?.ToString() ?? "0");
         await SeekMusicAsync((long)MusicProgressSlider.Value + delta);
     }
-private async void UploadMedia_Click(object sender, RoutedEventArgs e)
+    private async void UploadMedia_Click(object sender, RoutedEventArgs e)
     {
         if (!File.Exists(_selectedMediaFile)) { MessageBox.Show("Choose an audio file first.", "PrineRo"); return; }
         // If no category is selected, or the item has no Tag, the upload uses "announcement".
