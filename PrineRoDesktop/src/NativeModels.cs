@@ -30,18 +30,18 @@ public sealed class EndpointEditor
         .Select(x=>x.GetString())) : "all";
     // Only a JSON true counts as online; a missing value or a string such as "true" does not.
     bool online = item.TryGetProperty("online", out var o) && o.ValueKind == JsonValueKind.True;
-    string seen = Tx(item,"lastSeen","—");
+    string seen = Text(item,"lastSeen","—");
     // A parseable timestamp is shown in local time in the short general format; anything else,
     // including the "—" fallback, is shown as given.
     if(DateTimeOffset.TryParse(seen,out var parsed)) seen=parsed.ToLocalTime().ToString("g");
-    return new EndpointEditor { Id=Tx(item,"id"), Name=Tx(item,"name","Endpoint"),
-      Location=Tx(item,"location"), Notes=Tx(item,"notes"), ZonesText=zones,
-      Status=online?"Online":Tx(item,"connectionLabel","Offline"), LastSeen=seen };
+    return new EndpointEditor { Id=Text(item,"id"), Name=Text(item,"name","Endpoint"),
+      Location=Text(item,"location"), Notes=Text(item,"notes"), ZonesText=zones,
+      Status=online?"Online":Text(item,"connectionLabel","Offline"), LastSeen=seen };
   }
   /// <summary>
   /// Returns the fallback when the property is missing or not a JSON string, such as a number or
   /// null.
   /// </summary>
-  internal static string Tx(JsonElement x,string name,string fallback="") =>
+  internal static string Text(JsonElement x,string name,string fallback="") =>
     x.TryGetProperty(name,out var v)&&v.ValueKind==JsonValueKind.String?v.GetString()??fallback:fallback;
 }
