@@ -1,5 +1,4 @@
 using System.Text.Json;
-using PrineRo.Audio;
 using NAudio.Utils;
 using NAudio.Wave;
 

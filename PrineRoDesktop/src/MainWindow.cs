@@ -16,15 +16,8 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using Forms = System.Windows.Forms;
 using NAudio.Wave;
 using Path = System.IO.Path;
-using WpfApplication = System.Windows.Application;
-using WpfColor = System.Windows.Media.Color;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfFileDialog = Microsoft.Win32.FileDialog;
-using WpfImage = System.Windows.Controls.Image;
-using WpfRectangle = System.Windows.Shapes.Rectangle;
 
 namespace PrineRo.Desktop;
 

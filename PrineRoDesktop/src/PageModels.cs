@@ -2,18 +2,6 @@ using System.Text.Json;
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Documents;
-using MessageBox = System.Windows.MessageBox;
-using Brushes = System.Windows.Media.Brushes;
-using WpfApp = System.Windows.Application;
-using TextBox = System.Windows.Controls.TextBox;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Button = System.Windows.Controls.Button;
-using ListBox = System.Windows.Controls.ListBox;
-using Microsoft.Win32;
-using UglyToad.PdfPig;
-using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 
 namespace PrineRo.Desktop;
 
