@@ -125,7 +125,7 @@ public partial class BellImportWindow : Window
     private List<BellImportRow> SelectedRows() { foreach (var row in _rows.Where(r => r.Include)) try { row.Time = BellImport.Normalize(row.Time, false, out _); } catch (FormatException) { } return _rows.Where(r => r.Include && (SkipExisting.IsChecked != true || !_existing.Contains(r.Time))).ToList(); }
     private void Validate_Click(object sender, RoutedEventArgs e) => TryEdit(() =>
     {
-        var rows = SelectedRows(); var problems = BellImport.Validate(rows, _existing); ((System.Windows.Data.CollectionView)PreviewGrid.Items).Refresh();
+        var rows = SelectedRows(); var problems = BellImport.Validate(rows, _existing); PreviewGrid.Items.Refresh();
         // Counts adjacent readable times exactly one minute apart, e.g. 09:20 and 09:21 give one;
         // these are reported, not rejected.
         var times = rows.Where(r => TimeOnly.TryParse(r.Time, out _)).Select(r => TimeOnly.Parse(r.Time)).Order().ToArray(); var overlaps = times.Zip(times.Skip(1)).Count(pair => (pair.Item2 - pair.Item1).TotalMinutes == 1);

@@ -41,7 +41,7 @@ public partial class MainWindow
         var message = paused
             ? "Pause all scheduled bells?\n\nAutomatic bells will NOT ring until you resume them. This does not stop music, a bell already playing, paging or an emergency/drill."
             : "Resume scheduled bells?\n\nConfirm bell times, calendar, timezone, sounds and zones are correct. Bells that are due may sound immediately.\n\nThis does not re-enable automatic music or end an active emergency/drill. Licensing and audio readiness still apply.";
-        var result = System.Windows.MessageBox.Show(
+        var result = MessageBox.Show(
             this,
             message,
             "PrineRo — " + (paused ? "Pause scheduled bells" : "Resume scheduled bells"),
@@ -93,7 +93,7 @@ public partial class MainWindow
     /// </summary>
     private async void Nav_Click(object sender, RoutedEventArgs e)
     {
-        var page = (sender as System.Windows.Controls.Button)?.Tag?.ToString();
+        var page = (sender as Button)?.Tag?.ToString();
         if (!_licenseConfigurationAllowed
             && page is not ("dashboard" or "audio" or "emergency" or "logs" or "settings" or "license"))
             return;

@@ -100,10 +100,10 @@ public partial class StripeCheckoutWindow : Window
     private static bool IsPrineRoReturn(Uri uri, out string billing)
     {
         billing = QueryValue(uri, "billing");
-        // A return is only a plain-HTTP loopback address on port 8878 whose billing value is
-        // exactly "success" or "cancel". Any other billing value falls through to the Stripe host
-        // check and is blocked.
-        return uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback && uri.Port == 8878 && (billing is "success" or "cancel");
+        // A return is only a plain-HTTP loopback address on the service's port whose billing value
+        // is exactly "success" or "cancel". Any other billing value falls through to the Stripe
+        // host check and is blocked.
+        return uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback && uri.Port == MainWindow.ServiceOrigin.Port && (billing is "success" or "cancel");
     }
 
     private static string QueryValue(Uri uri, string name)
