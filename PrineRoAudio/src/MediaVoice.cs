@@ -29,9 +29,9 @@ internal sealed class MediaVoice : IVoice
             provider = new MonoToStereoSampleProvider(provider);
         if (provider.WaveFormat.Channels != 2)
             throw new InvalidOperationException("Use a mono or stereo audio file for the dedicated PA.");
-        return provider.WaveFormat.SampleRate == 48000
+        return provider.WaveFormat.SampleRate == PlaybackEngine.Format.SampleRate
             ? provider
-            : new WdlResamplingSampleProvider(provider, 48000);
+            : new WdlResamplingSampleProvider(provider, PlaybackEngine.Format.SampleRate);
     }
 
     public int Read(float[] buffer, int offset, int count) => source.Read(buffer, offset, count);

@@ -47,7 +47,7 @@ internal sealed class NativeOutput : IDisposable
             // The engine always renders 48 kHz stereo float. Mono devices get a downmix and other
             // rates get resampled.
             if (format.Channels == 1) provider = new StereoToMonoSampleProvider(provider);
-            if (format.SampleRate != 48000)
+            if (format.SampleRate != PlaybackEngine.Format.SampleRate)
                 provider = new WdlResamplingSampleProvider(provider, format.SampleRate);
             IWaveProvider rendered = format.Encoding == WaveFormatEncoding.IeeeFloat
                 ? provider.ToWaveProvider()

@@ -194,7 +194,7 @@ internal sealed class PlaybackEngine : ISampleProvider, IDisposable
                 break;
             case "speaker-test":
                 // A 2 s, 1 kHz tone the engine makes itself, so a test needs no media file.
-                var tone = new SignalGenerator(48000, 2) { Frequency = 1000, Gain = .25 };
+                var tone = new SignalGenerator(Format.SampleRate, Format.Channels) { Frequency = 1000, Gain = .25 };
                 Start(new Sound(tone.Take(TimeSpan.FromSeconds(2)), volume, job), c);
                 break;
             case "music-start":
@@ -227,7 +227,7 @@ internal sealed class PlaybackEngine : ISampleProvider, IDisposable
                 // The desktop's 16 kHz 16-bit mono PCM is widened and resampled to Format; an
                 // empty buffer reads as silence, so the page stays on air between chunks.
                 var page = new BufferedWaveProvider(new WaveFormat(16000, 16, 1)) { DiscardOnBufferOverflow = true };
-                var pcm = new WdlResamplingSampleProvider(new MonoToStereoSampleProvider(page.ToSampleProvider()), 48000);
+                var pcm = new WdlResamplingSampleProvider(new MonoToStereoSampleProvider(page.ToSampleProvider()), Format.SampleRate);
                 Start(new Sound(pcm, volume, job) { Page = page, PageSession = Text(c, "sessionId") }, c);
                 break;
             case "live-page-chunk":
