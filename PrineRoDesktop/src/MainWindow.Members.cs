@@ -12,7 +12,7 @@ public partial class MainWindow
     // Made in InitializeSchedulerControls, which the constructor calls before anything reads it.
     SchedulerSwitch _schedulerSwitch = null!;
     bool _musicPolling;
-    // Set while a backup action runs (the settings page's job); the poll and the scheduler wait.
+    // Set while a backup action of the settings page runs; the poll and the scheduler wait.
     bool _backupBusy;
     bool _musicPaused;
     // Null while no live page is running; the window's Closing and Nav_Click test it.
